@@ -1024,6 +1024,10 @@ namespace SwFemtetAddIn
             sb.Append(@"モデルデータを上書きした後、手動でFemtetの材料や境界条件の再設定を実施してください。");
             sb.Append('\n');
             sb.Append('\n');
+            sb.Append('[');
+            sb.Append(projectPath);
+            sb.Append(']');
+            sb.Append('\n');
             sb.Append(@"Femtetのモデルデータを上書きしますか(y/n)");
             sb.Append('\n');
             sb.Append('\n');
