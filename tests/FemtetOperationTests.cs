@@ -1,3 +1,4 @@
+using Microsoft.Win32;
 using Xunit;
 
 namespace SwFemtetAddIn.Tests
@@ -40,6 +41,55 @@ namespace SwFemtetAddIn.Tests
         {
             Assert.Contains("[/p/a.femprj]", FemtetOperation.GetMessageStringOfDeleteFemtetHistory("/p/a.femprj"));
             Assert.Contains("[/p/a.femprj]", FemtetOperation.GetMessageStringOfUpdateFemtetModelData("/p/a.femprj"));
+        }
+
+        [Fact]
+        public void InstalledFemtetIsRecentEnough()
+        {
+            string errMsg = string.Empty;
+            Assert.True(FemtetOperation.IsEnableFemtetMacro(ref errMsg), errMsg);
+            Assert.True(FemtetOperation.CheckFemtetVersion(ref errMsg), errMsg);
+        }
+
+        [Theory]
+        [InlineData(2013, 9, true)]
+        [InlineData(2014, 1, false)]
+        [InlineData(2015, 0, false)]
+        public void CheckFemtetVersionComparesMajorThenMinor(int major, int minor, bool expected)
+        {
+            string errMsg = string.Empty;
+            FemtetOperation.REQUIRED_FEMTET_VERSION = major;
+            FemtetOperation.REQUIRED_FEMTET_MINOR_VERSION = minor;
+            try
+            {
+                Assert.Equal(expected, FemtetOperation.CheckFemtetVersion(ref errMsg));
+                Assert.Equal(expected ? string.Empty : "このアドインは、Femtet Ver." + major + "." + minor + "以上が必要です。", errMsg);
+            }
+            finally
+            {
+                FemtetOperation.REQUIRED_FEMTET_VERSION = 2014;
+                FemtetOperation.REQUIRED_FEMTET_MINOR_VERSION = 0;
+            }
+        }
+
+        [Fact]
+        public void GetLocalMachineValNamesReadsTheKeysValues()
+        {
+            const string key = "Software\\SwFemtetAddIn.Tests";
+            using (RegistryKey written = Registry.LocalMachine.CreateSubKey(key))
+            {
+                written.SetValue("LastProject", "/p/a.femprj");
+            }
+            try
+            {
+                string errMsg = string.Empty;
+                Assert.Equal(new[] { "LastProject" }, FemtetOperation.GetLocalMachineValNames(key, ref errMsg, out object[] values));
+                Assert.Equal(new object[] { "/p/a.femprj" }, values);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(key);
+            }
         }
 
         [Fact]
