@@ -330,10 +330,9 @@ namespace SwFemtetAddIn
             if (myFem == null)
             {
                 myFem = new ParametricIFClient();
-                // On a failed load the unloaded client stays assigned, so later calls skip loading
-                // and use it as if it were loaded.
                 if (!myFem.Load(dllPath))
                 {
+                    myFem = null;
                     ErrMsg = "ParametricIF.dllのロードに失敗しました";
                     return false;
                 }

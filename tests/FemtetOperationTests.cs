@@ -73,6 +73,18 @@ namespace SwFemtetAddIn.Tests
         }
 
         [Fact]
+        public void FailedLoadIsReportedOnEveryCall()
+        {
+            using (var femtet = FemtetOperation.CreateInstance())
+            {
+                FemtetOperation.PARAM_IF_DLL_PATH = "/nonexistent/ParametricIF.dll";
+                Assert.False(femtet.IsActiveFemtet());
+                Assert.False(femtet.IsActiveFemtet());
+                Assert.Equal("ParametricIF.dllのロードに失敗しました", femtet.ErrMsg);
+            }
+        }
+
+        [Fact]
         public void GetLocalMachineValNamesReadsTheKeysValues()
         {
             const string key = "Software\\SwFemtetAddIn.Tests";
