@@ -26,6 +26,7 @@ namespace SwFemtetAddIn.Tests
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("HOME", home);
             // Free Femtets that were running before are held, so that a test finds only its own.
+            // A FemtetOperation works out PARAM_IF_DLL_PATH when it is constructed.
             FemtetOperation.CreateInstance().Dispose();
             holder.Load(FemtetOperation.PARAM_IF_DLL_PATH);
             for (uint pid; (pid = holder.FindFreeFemtet()) != 0 && holder.SetCurrentFemtet(pid);)
