@@ -96,7 +96,7 @@ static int current_state(struct state *s, int project)
     return 1;
 }
 
-static int add_history(const char *format, const char *arg)
+static int add_history(const char *step, const char *arg)
 {
     struct state s;
     FILE *f;
@@ -105,8 +105,7 @@ static int add_history(const char *format, const char *arg)
         return 0;
     if (!(f = fopen(s.project, "a")))
         return fail("Cannot write %s.", s.project);
-    fprintf(f, format, arg);
-    fputc('\n', f);
+    fprintf(f, "%s%s\n", step, arg);
     fclose(f);
     return 1;
 }
@@ -249,12 +248,12 @@ int ReExecuteHistory(void)
 
 int Internal_InitDefaultAnalysisSettings(void)
 {
-    return add_history("InitDefaultAnalysisSettings%s", "");
+    return add_history("InitDefaultAnalysisSettings", "");
 }
 
 int Internal_CreateNewModel(int flag)
 {
-    return add_history("CreateNewModel %s", flag ? "1" : "0");
+    return add_history("CreateNewModel ", flag ? "1" : "0");
 }
 
 int Internal_ImportSolidWorksBody(const char *xtPath)
@@ -263,7 +262,7 @@ int Internal_ImportSolidWorksBody(const char *xtPath)
 
     if (!realpath(xtPath, full))
         return fail("XT file %s does not exist.", xtPath);
-    return add_history(IMPORT "%s", full);
+    return add_history(IMPORT, full);
 }
 
 const char *Internal_GetLastXTPath(void)
