@@ -37,7 +37,7 @@ namespace SwFemtetAddIn.Example
                 {
                     if (!femtet.SpecifyFemtetProject())
                     {
-                        Console.WriteLine("Skipped: " + file);
+                        Console.WriteLine("Skipped: " + file + " " + femtet.ErrMsg);
                         continue;
                     }
                     femtet.GetFemtetProjectAndXTPath(out projectPath, out xtPath);

@@ -65,10 +65,12 @@ namespace SwFemtetAddIn
             if (pid <= 0) return false;
             try
             {
-                var p = Process.GetProcessById(pid);
-                if (p.HasExited) return false;
-                // 名前でもう一度確認 (流用PID衝突対策)
-                return string.Equals(p.ProcessName, FEMTET_DEFAULT_PROJECT_DIR_NAME, StringComparison.OrdinalIgnoreCase);
+                using (var p = Process.GetProcessById(pid))
+                {
+                    if (p.HasExited) return false;
+                    // 名前でもう一度確認 (流用PID衝突対策)
+                    return string.Equals(p.ProcessName, FEMTET_DEFAULT_PROJECT_DIR_NAME, StringComparison.OrdinalIgnoreCase);
+                }
             }
             catch { return false; }
         }
@@ -741,9 +743,7 @@ namespace SwFemtetAddIn
 
                 if (FemtetProjFileName == string.Empty)
                 {
-                    // The return value is ignored, so failing to open a new project still gives
-                    // true, with ErrMsg set.
-                    SetNewProjectPath();
+                    if (!SetNewProjectPath()) return false;
                     IsCreateNewFemtetProj = true;
                 }
                 else
@@ -765,7 +765,7 @@ namespace SwFemtetAddIn
                                 break;
                             // 新規ファイルを作成してそのプロジェクトに上書きする
                             case DialogResult.No:
-                                SetNewProjectPath();
+                                if (!SetNewProjectPath()) return false;
                                 IsCreateNewFemtetProj = true;
                                 break;
                             default:
@@ -776,7 +776,7 @@ namespace SwFemtetAddIn
                     //Femtetのプロジェクトが存在しない
                     else
                     {
-                        SetNewProjectPath();
+                        if (!SetNewProjectPath()) return false;
                         IsCreateNewFemtetProj = true;
                     }
                 }
@@ -989,7 +989,7 @@ namespace SwFemtetAddIn
             outXTPath = string.Empty;
 
             // Femtetと紐づいていない場合
-            if (!IsValidHwnd(myFem.GetCurrentHWnd()))
+            if (myFem == null || !IsValidHwnd(myFem.GetCurrentHWnd()))
             {
                 return false;
             }

@@ -97,6 +97,12 @@ namespace SwFemtetAddIn.Tests
         {
             using (FemtetOperation femtet = StartFemtet())
             {
+                // A file in the way of the folder Femtet makes opening a new project fail.
+                File.WriteAllText(Path.Combine(home, "Femtet"), string.Empty);
+                Assert.False(femtet.SpecifyFemtetProject());
+                Assert.StartsWith("Cannot create", femtet.ErrMsg);
+                File.Delete(Path.Combine(home, "Femtet"));
+
                 Assert.True(femtet.SpecifyFemtetProject(), femtet.ErrMsg);
                 Assert.Equal(Path.Combine(home, "Femtet"), femtet.FemtetProjPathWithoutFileName);
                 Assert.Equal("Project1.femprj", femtet.FemtetProjFileName);

@@ -85,6 +85,16 @@ namespace SwFemtetAddIn.Tests
         }
 
         [Fact]
+        public void HistoryLookupBeforeAnyLoadGivesFalse()
+        {
+            using (var femtet = FemtetOperation.CreateInstance())
+            {
+                string projectPath = string.Empty, xtPath = string.Empty;
+                Assert.False(femtet.GetLastXTPathOfFemtetHistory(ref projectPath, ref xtPath));
+            }
+        }
+
+        [Fact]
         public void GetLocalMachineValNamesReadsTheKeysValues()
         {
             const string key = "Software\\SwFemtetAddIn.Tests";
