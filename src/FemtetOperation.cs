@@ -56,7 +56,6 @@ namespace SwFemtetAddIn
 
         public bool IsCancelButton { get; set; }
 
-        // ---- 内部ヘルパ追加 ----
         private static bool IsValidHwnd(IntPtr hwnd) => hwnd != IntPtr.Zero;
         private static long GetHwndNumeric(IntPtr hwnd) => hwnd.ToInt64();
 
@@ -737,7 +736,6 @@ namespace SwFemtetAddIn
                     {
                         ResetBinding();
                     }
-                    // 共通化されたポーリング待機処理
                     WaitForMacroReady(8000, 200);
                 }
 
