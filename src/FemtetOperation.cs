@@ -81,11 +81,11 @@ namespace SwFemtetAddIn
 
         private bool WaitForMacroReady(int timeoutMs, int intervalMs)
         {
-            var start = 0;
+            var elapsedMs = 0;
             // Polls until the elapsed count passes timeoutMs. The count only adds intervalMs and
             // ignores time spent in the calls, so real waiting can run longer. Example: 15000 /
             // 200 gives up to 76 attempts.
-            while (start <= timeoutMs)
+            while (elapsedMs <= timeoutMs)
             {
                 try
                 {
@@ -135,7 +135,7 @@ namespace SwFemtetAddIn
                 }
 
                 Thread.Sleep(intervalMs);
-                start += intervalMs;
+                elapsedMs += intervalMs;
             }
             return false;
         }
