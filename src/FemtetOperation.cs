@@ -57,7 +57,6 @@ namespace SwFemtetAddIn
         public bool IsCancelButton { get; set; }
 
         private static bool IsValidHwnd(IntPtr hwnd) => hwnd != IntPtr.Zero;
-        private static long GetHwndNumeric(IntPtr hwnd) => hwnd.ToInt64();
 
         private bool IsFemtetProcessAlive(int pid)
         {
@@ -221,8 +220,7 @@ namespace SwFemtetAddIn
                     errMsg = "Registry key not found.";
                     return null;
                 }
-                object oRtn = null;
-                oRtn = OpenKey.GetValue(regSubKey);
+                object oRtn = OpenKey.GetValue(regSubKey);
 
                 OpenKey.Close();
                 return oRtn;
@@ -446,7 +444,7 @@ namespace SwFemtetAddIn
                 ProcessMsg = @"Import SolidWorks Model";
                 // The file is checked here rather than left to the import call, so a missing file
                 // gets its own message naming the path.
-                if (string.IsNullOrWhiteSpace(xtPath) || !System.IO.File.Exists(xtPath))
+                if (string.IsNullOrWhiteSpace(xtPath) || !File.Exists(xtPath))
                 {
                     ErrMsg = "インポート対象のXTファイルが存在しません: " + xtPath;
                     return false;
@@ -903,8 +901,6 @@ namespace SwFemtetAddIn
         /// <returns></returns>
         public static bool CheckFemtetVersion(ref string errMsg)
         {
-            int requireMajorVer = REQUIRED_FEMTET_VERSION;
-            int requireMinorVer = REQUIRED_FEMTET_MINOR_VERSION;
             errMsg = string.Empty;
             bool bRtn = false;
 
@@ -918,13 +914,13 @@ namespace SwFemtetAddIn
                     // A higher major version passes whatever the minor version is. An equal major
                     // version needs a minor version at least the required one. Example: required
                     // 2014.0 accepts 2014.0, 2014.3 and 2015.x, and rejects 2013.9.
-                    if (requireMajorVer < femtetMacroFile.FileMajorPart)
+                    if (REQUIRED_FEMTET_VERSION < femtetMacroFile.FileMajorPart)
                     {
                         bRtn = true;
                     }
-                    else if (requireMajorVer == femtetMacroFile.FileMajorPart)
+                    else if (REQUIRED_FEMTET_VERSION == femtetMacroFile.FileMajorPart)
                     {
-                        if (requireMinorVer <= femtetMacroFile.FileMinorPart)
+                        if (REQUIRED_FEMTET_MINOR_VERSION <= femtetMacroFile.FileMinorPart)
                         {
                             bRtn = true;
                         }
